@@ -14,7 +14,7 @@ using Microsoft.SharePoint.WebControls;
 
 namespace Microsoft.SharePoint.WebControls
 {
-  // Loads the farm's content from the running ASP.NET application.
+  // Loads the farm's content from the running ASP.NET application (and gives MitaRel's editor part the namespace it names).
   internal static class SiteContent
   {
     internal static readonly XElement Farm = XElement.Load(Path.Combine(HttpRuntime.AppDomainAppPath, "App_Data", "SharePoint.xml"));

@@ -1,14 +1,10 @@
 // Stand-ins for the ASP.NET WebParts pieces that Mono's System.Web lacks or leaves unfinished: WebPart (no
 // CreateEditorParts, a SetPersonalizationDirty that throws), WebPartManager and ConnectionConsumerAttribute.
 // Compiled into MitaRel.dll off Windows only; SharePoint on Windows has the real ones.
-using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Web;
-using System.Web.UI;
-using System.Web.UI.WebControls;
 
 namespace System.Web.UI.WebControls.WebParts
 {
