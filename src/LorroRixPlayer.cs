@@ -396,8 +396,7 @@ namespace MitaRel
       	{
         	lic+="<br><b><a href='http://www.vendor.example/apps/page.asp?Q=5756'><font color=#cc0000>Evaluation Version</font></a></b> (&copy; 2019 <a href='http://www.vendor.example'>SAMPLE VENDOR</a>)";
         }
-        audioPlayerInstanceCounter++;
-        ppID = audioPlayerInstanceCounter % 10;
+        ppID = System.Threading.Interlocked.Increment(ref audioPlayerInstanceCounter) % 10;
 
         if (System.Web.HttpContext.Current.Request.IsSecureConnection == true)
         {
@@ -405,7 +404,7 @@ namespace MitaRel
         }
         
         // check useragent and option override	
-        string ua = System.Web.HttpContext.Current.Request.UserAgent.ToLower();
+        string ua = (System.Web.HttpContext.Current.Request.UserAgent ?? "").ToLower();
     		string ua2 = System.Web.HttpContext.Current.Request.QueryString["useragent"];
 				if (!string.IsNullOrEmpty(ua2))
 				{
@@ -595,7 +594,7 @@ namespace MitaRel
 			        	descText = descText.Substring(0, descText.Length-6);		
 			        }
 
-							lit += "<div class=AEAPcontainer>" + caption + descText;
+							lit += "<div class=AEAPcontainer>" + caption + HttpUtility.HtmlEncode(descText);
 			        lit += "<p class=AEAPplayer style='margin-top:5px;margin-bottom:0px'>";
 
 						if (trace) dmp += "<br>Selected file=" + soundFile;
@@ -712,6 +711,7 @@ namespace MitaRel
 						            	catch (Exception e)
 						            	{
 					        				lit += "<br>Folder " + _ListName + ":" + e.Message;
+					        				stopped = true;
 										}
 						           }
 						           else
@@ -764,6 +764,7 @@ namespace MitaRel
 					                       	
 					                       
 						                       sF = "Title";
+						                       titel = "";
 													  string titleColumn = oList.Fields[SPBuiltInFieldId.Title].InternalName;
 												      if (oList.Fields.ContainsField(titleColumn))
 												      {
@@ -788,6 +789,7 @@ namespace MitaRel
 														}
 					                        
 						                       	sF = "Description";
+						                       	desc = "";
 						                       	if (fldDescription && files[description] != null)
 						                       	{
 														  desc = files[description].ToString();
@@ -803,11 +805,11 @@ namespace MitaRel
 						                      	{
 															if (_PlayAll)
 															{
-																plData += desc + "<hr style='height:1px;border:0px;background-color:#999999;color:#999999'>";
+																plData += HttpUtility.HtmlEncode(desc) + "<hr style='height:1px;border:0px;background-color:#999999;color:#999999'>";
 															}
 															else
 															{
-						                              	lit += desc;
+						                              	lit += HttpUtility.HtmlEncode(desc);
 
 						                              	lit += "<p style='margin-top:5px;margin-bottom:0px'>";
 						                              	AddPlayer(idFile, "");
@@ -867,7 +869,7 @@ namespace MitaRel
 					            if (!stopped)
 					            {
 					            // play all mode
-					            if (_PlayAll && plData != "")
+					            if (_PlayAll && playWith != "")
 					            {
 									AddPlayer(playWith, titleWith);
                                     lit += "<hr style='height:1px;border:0px;background-color:#999999;color:#999999'>";
@@ -882,7 +884,7 @@ namespace MitaRel
 					                  
                                   	if (desc != "")
                                   	{
-								  		lit+= desc;
+								  		lit+= HttpUtility.HtmlEncode(desc);
 									}
 			
 									lit += "<p style='margin-top:5px'>";
@@ -914,6 +916,13 @@ namespace MitaRel
 					catch
 					{
 	        		  lit = "<br>Site not found:" + _SiteName;
+					}
+					finally
+					{
+						if (oWeb != null && !string.IsNullOrEmpty(_SiteName)) // opened above, not the context's web
+						{
+							oWeb.Dispose();
+						}
 					}
 				}
 				

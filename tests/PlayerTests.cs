@@ -47,6 +47,7 @@ namespace MitaRel.Tests
       string html = site.Get("ListName=Audio&ShowPlaylist=true&PlayAll=true&Options=html5=0");
       Assert.Matches("&soundFile=/Audio/welcome.mp3,/Audio/theme.mp3,/Audio/interview.wav,/Audio/Live/concert.mp3&titles=Welcome,Theme,Interview,Concert\" />.*</object><hr[^>]*><strong>Welcome</strong><br />A short greeting<hr", html);
       Assert.Equal(1, Count(html, "<object"));
+      Assert.Contains("&soundFile=/Audio/welcome.mp3,/Audio/theme.mp3,/Audio/interview.wav,/Audio/Live/concert.mp3&", site.Get("ListName=Audio&PlayAll=true&Options=html5=0"));
     }
 
     [Fact]
@@ -76,6 +77,7 @@ namespace MitaRel.Tests
     public void PlaysFromAnotherSite()
     {
       Assert.Contains("<strong>Episode 1</strong><br /><p style='margin-top:5px'>" + Audio + "/sub/Podcasts/episode1.mp3'", site.Get("SiteName=/sub&ListName=Podcasts"));
+      Assert.Contains("<strong>Episode 1</strong><br />The &lt;i&gt;first&lt;/i&gt; episode<p", site.Get("SiteName=/sub&ListName=Podcasts&ShowPlaylist=true"));
     }
 
     [Theory]
@@ -83,6 +85,7 @@ namespace MitaRel.Tests
     [InlineData("SiteName=/sub", "No Sharepoint List defined!")]
     [InlineData("ListName=Nope", "Nope: Sharepoint List not found!")]
     [InlineData("ListName=Audio&ViewName=Nope", "Sharepoint View not found: Nope")]
+    [InlineData("ListName=Audio/Nope", "<br>Folder Audio/Nope:")]
     [InlineData("ListName=Audio&AudioName=nope.mp3", "The specified Audio file could not be found in the Sharepoint List!")]
     public void SaysWhatIsNotFound(string settings, string message)
     {

@@ -54,10 +54,13 @@ namespace Microsoft.SharePoint
     }
   }
 
-  public class SPWeb
+  public class SPWeb : IDisposable
   {
     private readonly XElement x;
     internal SPWeb(XElement x) { this.x = x; }
+
+    // Nothing is held open here: the content is the farm's loaded XML.
+    public void Dispose() { }
 
     public SPListCollection Lists { get { return new SPListCollection(x); } }
 
