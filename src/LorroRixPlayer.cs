@@ -549,7 +549,7 @@ namespace MitaRel
 								if (trace) dmp += "<hr>Selected row ID=" + i;
 								if (myDRV.Row[i] != null && !(myDRV.Row[i] is System.DBNull)) //item was empty resulting in null exception
 								{
-								if (trace) dmp += "<br>" + propName.DisplayName.ToString() + ";" + propName.Name + "=" + myDRV.Row[i].ToString();
+								if (trace) dmp += "<br>" + propName.DisplayName.ToString() + ";" + propName.Name + "=" + HttpUtility.HtmlEncode(myDRV.Row[i].ToString());
 				             if (propName.Name.ToString() == "DocUrl")
 				             {
 				                 soundFile = myDRV.Row[i].ToString();

@@ -96,7 +96,7 @@ namespace MitaRel.Tests
 
     [Theory]
     [InlineData("provider=Links&row=0", "Theme link</span></strong><br />Linked from a links list<p class=AEAPplayer style='margin-top:5px;margin-bottom:0px'>" + Audio + "/Audio/theme.mp3'")]
-    [InlineData("provider=Links&row=1", " Welcome link</span></strong><br />No title<p class=AEAPplayer style='margin-top:5px;margin-bottom:0px'>" + Audio + "/Audio/welcome.mp3'")]
+    [InlineData("provider=Links&row=1", " Welcome link</span></strong><br />No &lt;b&gt;title&lt;/b&gt;<p class=AEAPplayer style='margin-top:5px;margin-bottom:0px'>" + Audio + "/Audio/welcome.mp3'")]
     [InlineData("provider=Audio&row=1", "Theme</span></strong><br />The theme tune<p class=AEAPplayer style='margin-top:5px;margin-bottom:0px'>" + Audio + "/Audio/theme.mp3'")]
     [InlineData("provider=Audio", "<div id=\"g_player\">\n\t\n</div>")] // no row selected
     public void PlaysTheConnectedRow(string settings, string player)
@@ -198,6 +198,7 @@ namespace MitaRel.Tests
     public void WritesTheTrace()
     {
       Assert.Contains("<li>Option trace=1<li>SP Version=15|Build=4569<li>LicPath=", site.Get("ListName=Audio&AudioName=theme.mp3&Options=trace=1"));
+      Assert.Contains("<br>Notes;Notes=No &lt;b&gt;title&lt;/b&gt;", site.Get("provider=Links&row=1&Options=trace=1"));
     }
 
     [Fact]
