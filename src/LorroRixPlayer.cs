@@ -672,9 +672,9 @@ namespace MitaRel
 											{
 											    int j = 0;
 												bool fe = false;
-						            		    foreach (SPListItem y in oList.Folders)
+						            		    foreach (SPListItem folder in oList.Folders)
 						            		    {
-													if (y.Name.ToLower() == sl[1].ToLower())
+													if (folder.Name.ToLower() == sl[1].ToLower())
 													{
 														fe = true;
 														break;
@@ -724,23 +724,23 @@ namespace MitaRel
 						     	   {
 						     	   if ((!string.IsNullOrEmpty(_AudioName) || _ShowPlaylist || _PlayAll))
 						     	   {
-						     	   	string sF1 = "";
+						     	   	string fileName = "";
 						     	   	try
 						     	   	{
-					        			foreach (SPListItem files in collItems)
+					        			foreach (SPListItem file in collItems)
 										{
 						                     quickTime = false;
 
 						                     sF = "Name";
-						                     sF1 = files["FileRef"].ToString();
+						                     fileName = file["FileRef"].ToString();
 						                     // remove relative URL
-						                     int n = sF1.LastIndexOf("/");
-						                     if (n > 0) sF1 = sF1.Substring(n + 1);
+						                     int n = fileName.LastIndexOf("/");
+						                     if (n > 0) fileName = fileName.Substring(n + 1);
 
-					                   	   if (sF1.ToLower() == _AudioName.ToLower() || ShowPlaylist || _PlayAll)
+					                   	   if (fileName.ToLower() == _AudioName.ToLower() || ShowPlaylist || _PlayAll)
 					                   	   {                   
 						                   	   	sF = "FileRef";
-						                       	idFile = files["FileRef"].ToString();
+						                       	idFile = file["FileRef"].ToString();
 						                       
 						                       	if (trace) dmp += "<li>FileRef=" + idFile;
 						                       
@@ -768,9 +768,9 @@ namespace MitaRel
 													  string titleColumn = oList.Fields[SPBuiltInFieldId.Title].InternalName;
 												      if (oList.Fields.ContainsField(titleColumn))
 												      {
-														  if (files[titleColumn] != null) 
+														  if (file[titleColumn] != null) 
 														  {
-															  titel = files[titleColumn].ToString();
+															  titel = file[titleColumn].ToString();
 														  }
 														  titleWith += titel;
 												      }
@@ -790,13 +790,13 @@ namespace MitaRel
 					                        
 						                       	sF = "Description";
 						                       	desc = "";
-						                       	if (fldDescription && files[description] != null)
+						                       	if (fldDescription && file[description] != null)
 						                       	{
-														  desc = files[description].ToString();
+														  desc = file[description].ToString();
 									             }
-									             else if (fldComments && files["Comments"] != null)
+									             else if (fldComments && file["Comments"] != null)
 									             {
-									                 desc = files["Comments"].ToString();
+									                 desc = file["Comments"].ToString();
 									            }
 						                       
 
@@ -845,8 +845,8 @@ namespace MitaRel
 									System.Random r1 = new System.Random(dt.Millisecond);//use current millisec as seed
 									if (collItems.Count > 0)
 									{
-										int zzz = r1.Next(collItems.Count);
-										SPListItem item = collItems[zzz];
+										int index = r1.Next(collItems.Count);
+										SPListItem item = collItems[index];
 										idFile = item["FileRef"].ToString();
 										string titleColumn = oList.Fields[SPBuiltInFieldId.Title].InternalName;
 										if (oList.Fields.ContainsField(titleColumn) && item[titleColumn] != null) 
