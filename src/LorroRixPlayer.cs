@@ -228,9 +228,7 @@ namespace MitaRel
       	bool googleDrive = false;
       	string description = "Description";
       	
-				string options = _Options;
-				
-				string[] opts = options.Split('|');//Description=comments|main=y
+				string[] opts = _Options.Split('|');//Description=comments|main=y
 				
 				foreach(string optx in opts)
 				{
@@ -398,7 +396,7 @@ namespace MitaRel
         }
         ppID = System.Threading.Interlocked.Increment(ref audioPlayerInstanceCounter) % 10;
 
-        if (System.Web.HttpContext.Current.Request.IsSecureConnection == true)
+        if (System.Web.HttpContext.Current.Request.IsSecureConnection)
         {
           https = "s";
         }
@@ -410,7 +408,7 @@ namespace MitaRel
 				{
 					ua = ua2;
 				}
-    		bool mobile = ((ua.Contains("iphone") || ua.Contains("ipod") || ua.Contains("ipad")) );
+    		bool mobile = ua.Contains("iphone") || ua.Contains("ipod") || ua.Contains("ipad");
 				if (mobile)
 				{
 					useHtml5 = true;
@@ -459,7 +457,7 @@ namespace MitaRel
 						string ck = "AEAP_PlayOnce";
 						if (!string.IsNullOrEmpty(ID))
 						{
-							string guid = ID.ToString();
+							string guid = ID;
 							if (trace) dmp += "<br>WebPartID=" + guid;
 							
 							int v = 16;
@@ -549,12 +547,12 @@ namespace MitaRel
 								if (trace) dmp += "<hr>Selected row ID=" + i;
 								if (myDRV.Row[i] != null && !(myDRV.Row[i] is System.DBNull)) //item was empty resulting in null exception
 								{
-								if (trace) dmp += "<br>" + propName.DisplayName.ToString() + ";" + propName.Name + "=" + HttpUtility.HtmlEncode(myDRV.Row[i].ToString());
-				             if (propName.Name.ToString() == "DocUrl")
+								if (trace) dmp += "<br>" + propName.DisplayName + ";" + propName.Name + "=" + HttpUtility.HtmlEncode(myDRV.Row[i].ToString());
+				             if (propName.Name == "DocUrl")
 				             {
 				                 soundFile = myDRV.Row[i].ToString();
 				             }
-				             else if (propName.Name.ToString() == "Title")
+				             else if (propName.Name == "Title")
 				             {
 									caption = "<strong><span class=AEAPtitle>" + HttpUtility.HtmlEncode(myDRV.Row[i].ToString()) + "</span></strong>" + "<br />";
 				             }
@@ -841,8 +839,7 @@ namespace MitaRel
 					             // random play
 					             else
 					             {
-									DateTime dt = DateTime.Now;
-									System.Random r1 = new System.Random(dt.Millisecond);//use current millisec as seed
+									System.Random r1 = new System.Random(DateTime.Now.Millisecond);//use current millisec as seed
 									if (collItems.Count > 0)
 									{
 										int index = r1.Next(collItems.Count);
