@@ -525,11 +525,11 @@ namespace MitaRel
 				}
 
 				//webpart connection to other webparts?
-				int pp = 0;
+				int providerState = 0;
 				if (myProvider != null)
 				{
 					//check provider
-				    pp =1;
+				    providerState =1;
 					    
 					if (trace) dmp += "<br>Webpart is connected..";
 				  PropertyDescriptorCollection oProperties = myProvider.Schema;
@@ -537,7 +537,7 @@ namespace MitaRel
 			      {
 					if (trace) dmp += "<br>Row selected..";
 
-				    pp = 2;
+				    providerState = 2;
 					  string soundFile = _AudioName;
 					  string caption = "";
 					  string descText = "";
@@ -608,7 +608,7 @@ namespace MitaRel
 			      } // oProperties
 				}
 				
-        if (pp == 0)
+        if (providerState == 0)
         {
 				SPSite oSite = SPContext.Current.Site;
     		SPWeb oWeb = null;
